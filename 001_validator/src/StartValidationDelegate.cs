@@ -1,0 +1,7 @@
+namespace validator
+{
+  /// <summary>
+  /// Делегат. Сигнализирет о начале выполнения валидации.
+  /// </summary>
+  public delegate void StartValidationDelegate();
+}
