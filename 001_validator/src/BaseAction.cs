@@ -189,9 +189,10 @@ namespace validator{
         {
             Version requiredVersion = System.Version.Parse("1.8");
             string outputString = String.Empty;
-            // For "java version "1.8.0_201"" the groups are 1 and 8, giving 1.8, which equals the
-            // minimum. For "11.0.2" they give 11.0, which passes.
-            string pattern = @"java version ""(\d+)\.(\d+)\.";
+            // Oracle Java prints "java version", OpenJDK prints "openjdk version". For "1.8.0_201"
+            // the groups are 1 and 8, giving 1.8, which equals the minimum. For "17.0.21" they give
+            // 17.0, which passes.
+            string pattern = @"(?:java|openjdk) version ""(\d+)\.(\d+)\.";
             bool res = true;
             try
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.Xml.XPath;
+using XQueryFromScript;
 
 namespace validator
 {
@@ -116,7 +117,7 @@ namespace validator
 
                     // Nested blocks are loaded before this block's own checks, and the block is
                     // added to the collection only after all its children are complete.
-                    CheckBlock cb = new CheckBlock(InformationExchangeCode + "." + CheckBlockCode + "." + it.Current.GetAttribute(Attributes.CheckBlockID, string.Empty), it.Current.GetAttribute(Attributes.CheckBlockName, string.Empty));
+                    CheckBlock cb = new CheckBlock() { ID = InformationExchangeCode + "." + CheckBlockCode + "." + it.Current.GetAttribute(Attributes.CheckBlockID, string.Empty), Name = it.Current.GetAttribute(Attributes.CheckBlockName, string.Empty) };
 
                     LoadCheckBlocks(it.Current, cb, _xnm, ctx);
 
@@ -184,21 +185,21 @@ namespace validator
                                     {
                                         if (_incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
                                         {
-                                            cb.Queries.Add(new Check(it2.Current.GetAttribute(Attributes.CheckID, string.Empty), it2.Current.SelectSingleNode(EnumExpressions.Description, _xnm).Value, itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value, it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, _xnm).Value));
+                                            cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, _xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, _xnm).Value });
                                         };
                                     }
                                     else
                                     {
                                         if (!_incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
                                         {
-                                            cb.Queries.Add(new Check(it2.Current.GetAttribute(Attributes.CheckID, string.Empty), it2.Current.SelectSingleNode(EnumExpressions.Description, _xnm).Value, itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value, it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, _xnm).Value));
+                                            cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, _xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, _xnm).Value });
                                         };
                                     }
 
                                 }
                                 else
                                 {
-                                    cb.Queries.Add(new Check(it2.Current.GetAttribute(Attributes.CheckID, string.Empty), it2.Current.SelectSingleNode(EnumExpressions.Description, _xnm).Value, itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value, it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, _xnm).Value));
+                                    cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, _xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, _xnm).Value });
                                 };
 
                             }
@@ -231,7 +232,7 @@ namespace validator
                 {
                     // Child block ids extend the parent id with a dot, building the dotted path
                     // used for include and exclude lookups.
-                    CheckBlock cb = new CheckBlock(parent.ID + "." + it.Current.GetAttribute(Attributes.CheckBlockID, string.Empty), it.Current.GetAttribute(Attributes.CheckBlockName, string.Empty));
+                    CheckBlock cb = new CheckBlock() { ID = parent.ID + "." + it.Current.GetAttribute(Attributes.CheckBlockID, string.Empty), Name = it.Current.GetAttribute(Attributes.CheckBlockName, string.Empty) };
 
                     LoadCheckBlocks(it.Current, cb, xnm, ctx);
 
@@ -281,21 +282,21 @@ namespace validator
                                     {
                                         if (_incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
                                         {
-                                            cb.Queries.Add(new Check(it2.Current.GetAttribute(Attributes.CheckID, string.Empty), it2.Current.SelectSingleNode(EnumExpressions.Description, xnm).Value, itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value, it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, xnm).Value));
+                                            cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, xnm).Value });
                                         };
                                     }
                                     else
                                     {
                                         if (!_incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
                                         {
-                                            cb.Queries.Add(new Check(it2.Current.GetAttribute(Attributes.CheckID, string.Empty), it2.Current.SelectSingleNode(EnumExpressions.Description, xnm).Value, itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value, it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, xnm).Value));
+                                            cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, xnm).Value });
                                         };
                                     }
 
                                 }
                                 else
                                 {
-                                    cb.Queries.Add(new Check(it2.Current.GetAttribute(Attributes.CheckID, string.Empty), it2.Current.SelectSingleNode(EnumExpressions.Description, xnm).Value, itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value, it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, xnm).Value));
+                                    cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, xnm).Value });
                                 };
 
                             }

@@ -17,9 +17,10 @@ namespace validator
         protected override void OnExecute()
         {
             DirectoryInfo di = new DirectoryInfo(_validatingDir);
-            // On Windows the "*.XML" pattern matches any case of the extension. Subfolders are
-            // included only when AllDirectories is set.
-            FileInfo[] fileList = di.GetFiles("*.XML", _val.AllDirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+            // The extension matches in any case, as the "*.XML" pattern does on Windows; a file
+            // system pattern is case-sensitive elsewhere. Subfolders are included only when
+            // AllDirectories is set.
+            FileInfo[] fileList = Array.FindAll(di.GetFiles("*", _val.AllDirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly), f => f.Extension.Equals(".XML", StringComparison.OrdinalIgnoreCase));
             if (fileList.Length == 0)
             {
                 // With no files there is nothing to report, so no protocol is saved.

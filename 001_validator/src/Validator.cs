@@ -1078,11 +1078,11 @@ namespace validator
                                                 }
                                                 // The loaded file gets its own database, named from
                                                 // the variable name without its first character. The
-                                                // same trimmed name is put into _dbList so DropDB
+                                                // same database name is put into _dbList so DropDB
                                                 // removes it with the others.
                                                 _BaseXSession.Execute("create db " + Utils.GetDBName(scriptName.Substring(1)));
                                                 _BaseXSession.Execute("add " + _cfg.AssemblyPath + fname);
-                                                _dbList.Add(scriptName.Substring(1));
+                                                _dbList.Add(Utils.GetDBName(scriptName.Substring(1)));
                                             }
                                             // The check id is recorded even when the file is
                                             // missing. The missing path is reported later through
