@@ -233,7 +233,9 @@ namespace validator{
         /// </summary>
         public void Execute(string[] parameters)
         {
-            bool needBaseX = true;
+            // Nothing is started before the action type is known, so a failure in parsing or
+            // Init leaves the server alone.
+            bool needBaseX = false;
             try
             {
                 UnpackParameters(parameters);

@@ -31,7 +31,8 @@ namespace validator
         private Checks _checks;
         private StringBuilder _xmlErrors = new StringBuilder();
         private StringBuilder _xqueryErrors = new StringBuilder();
-        private ValidateFile _validateFile;
+        // Не null и до первого файла: Validator отмечает его окончание и при ошибке подготовки
+        private ValidateFile _validateFile = new ValidateFile("");
 
         public Config Cfg
         {
