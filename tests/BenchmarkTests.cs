@@ -32,6 +32,7 @@ namespace tests
         {
             using (Install i = new Install())
             {
+                File.Delete(Path.Combine(i.Bin, "Benchmark.txt"));
                 Assert.DoesNotContain("Main", i.Run("help").Out);
                 Assert.False(File.Exists(Path.Combine(i.Bin, "Benchmark.txt")));
             }

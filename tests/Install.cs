@@ -122,7 +122,7 @@ namespace tests
         /// </summary>
         public static XElement Check(XDocument protocol, string id)
         {
-            return Assert.Single(protocol.Descendants(Upp + "Проверка").Where(e => (string)e.Attribute("ID") == id));
+            return Assert.Single(protocol.Descendants(Upp + "Проверка"), e => (string)e.Attribute("ID") == id);
         }
 
         public static bool BaseXListening()

@@ -20,6 +20,8 @@ namespace tests
                 Assert.Contains("Модуль проверки (версия 1.0.0) запущен", o.Out);
                 Assert.Contains("Модуль проверки версии 1.0.0", o.Out);
                 Assert.Contains("Формат запуска: validator.exe mode", o.Out);
+                // The compile mode is shown as the program takes it, with a Latin c.
+                Assert.Contains("\n-c arg1 arg2 arg3", o.Out);
                 Assert.DoesNotContain("Ошибка", o.Err);
                 Assert.Empty(i.ProtocolFiles());
             }

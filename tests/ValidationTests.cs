@@ -40,6 +40,19 @@ namespace tests
         }
 
         [Fact]
+        public void ConstructorBreakingItsSchema_VersionsDisagree()
+        {
+            using (Install i = new Install())
+            {
+                i.Edit("КАФ.xml", "Схема>", "Схемы>");
+                Output o = i.Run("-f", i.Doc("Сведения"), "-nobasex", "-s");
+                Assert.Contains("Внимание! Файл КАФ.xml не прошел валидацию по схеме!", o.Err);
+                Assert.Contains("- Версия модуля проверки 1.0.0 не соответствует версии альбома форматов", o.Err);
+                Assert.Empty(i.ProtocolFiles());
+            }
+        }
+
+        [Fact]
         public void BrokenChecks_ErrorsWithPathLineExpectedValueAndObject()
         {
             using (Install i = new Install())
@@ -130,7 +143,7 @@ namespace tests
                 Assert.Contains("Ошибки при валидации файла Сведения.xml:", o.Out);
                 Assert.Contains("АФ.СВЕД.1.2: ", o.Out);
                 XDocument upp = i.Protocol();
-                Assert.Empty(upp.Descendants(Install.Upp + "Проверка").Where(e => (string)e.Attribute("ID") == "АФ.СВЕД.1.2"));
+                Assert.DoesNotContain(upp.Descendants(Install.Upp + "Проверка"), e => (string)e.Attribute("ID") == "АФ.СВЕД.1.2");
                 Assert.Equal("00", Value(Install.Check(upp, "АФ.СВЕД.1.3"), "КодРезультата"));
             }
         }

@@ -20,7 +20,7 @@ namespace validator
             Console.WriteLine(@"Описание режимов запуска (mode):");
             Console.WriteLine("-f arg1                  валидация одного файла, arg1 - файл для валидации");
             Console.WriteLine("-d arg1                  валидация файлов в директории, arg1 - директория, содержащая файлы для валидации");
-            Console.WriteLine("-с arg1 arg2 arg3        компиляция xquery-кода, arg1 - путь до файла конструктора, arg2 - файл сценария, arg3 - путь для сохранения протокола компиляции");
+            Console.WriteLine("-c arg1 arg2 arg3        компиляция xquery-кода, arg1 - путь до файла конструктора, arg2 - файл сценария, arg3 - путь для сохранения протокола компиляции");
             Console.WriteLine("");
             Console.WriteLine(@"Описание дополнительных флагов (flag):");
             Console.WriteLine("-e                       выставляет кодировку выходного потока консоли в windows-1251 (для интеграции с Stylus Studio)");

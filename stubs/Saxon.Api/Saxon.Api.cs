@@ -166,11 +166,14 @@ namespace Saxon.Api
         }
     }
 
-    public class StaticError : Exception
+    /// <summary>
+    /// Ошибка Saxon со строкой запроса, в которой она найдена.
+    /// </summary>
+    public abstract class SaxonError : Exception
     {
         private int _lineNumber;
 
-        public StaticError(string message, int lineNumber) : base(message)
+        protected SaxonError(string message, int lineNumber) : base(message)
         {
             _lineNumber = lineNumber;
         }
@@ -181,18 +184,17 @@ namespace Saxon.Api
         }
     }
 
-    public class DynamicError : Exception
+    public class StaticError : SaxonError
     {
-        private int _lineNumber;
-
-        public DynamicError(string message, int lineNumber) : base(message)
+        public StaticError(string message, int lineNumber) : base(message, lineNumber)
         {
-            _lineNumber = lineNumber;
         }
+    }
 
-        public int LineNumber
+    public class DynamicError : SaxonError
+    {
+        public DynamicError(string message, int lineNumber) : base(message, lineNumber)
         {
-            get { return _lineNumber; }
         }
     }
 }
