@@ -104,10 +104,10 @@ namespace config {
                     SecurityIdentifier NewSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
                     // Three rules are added: inherited by subfolders, inherited by files, and one
-                    // with no inheritance flags.
+                    // for the folder itself.
                     Security.AddAccessRule(new FileSystemAccessRule(Identity.Name, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
                     Security.AddAccessRule(new FileSystemAccessRule(Identity.Name, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
-                    Security.AddAccessRule(new FileSystemAccessRule(Identity.Name, FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.InheritOnly, AccessControlType.Allow));
+                    Security.AddAccessRule(new FileSystemAccessRule(Identity.Name, FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
 
                     // Applying the rules requires permission to change the folder's ACL; without
                     // it the catch below reports the error.
@@ -122,9 +122,11 @@ namespace config {
                     DirectorySecurity Security = Directory.GetAccessControl(PathToExe);
                     SecurityIdentifier NewSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
-                    Security.AddAccessRule(new FileSystemAccessRule(NewSid, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
-                    Security.AddAccessRule(new FileSystemAccessRule(NewSid, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
-                    Security.AddAccessRule(new FileSystemAccessRule(NewSid, FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.InheritOnly, AccessControlType.Allow));
+                    // Everyone may read, run, write and delete, as validator.exe does beside itself,
+                    // but not change the rights or take ownership.
+                    Security.AddAccessRule(new FileSystemAccessRule(NewSid, FileSystemRights.Modify, InheritanceFlags.ContainerInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
+                    Security.AddAccessRule(new FileSystemAccessRule(NewSid, FileSystemRights.Modify, InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
+                    Security.AddAccessRule(new FileSystemAccessRule(NewSid, FileSystemRights.Modify, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
 
                     Directory.SetAccessControl(PathToExe, Security);
                 }
