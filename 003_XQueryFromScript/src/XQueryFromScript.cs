@@ -25,8 +25,8 @@ namespace XQueryFromScript
 
         /// <summary>
         /// Throws if a check names a variable with no value under the requested ID, or if a logged
-        /// check listed in the include or exclude set has no version whose namespaces are all
-        /// declared in the scenario.
+        /// check listed in the include set has no version whose namespaces are all declared in the
+        /// scenario.
         /// </summary>
         public static void FormXQuery(string constructorPath, string scriptFile, string savePath)
         {
@@ -237,18 +237,18 @@ namespace XQueryFromScript
                 ioIt = checknav.Select("child::c:БлокПроверок", nm);
                 while (ioIt.MoveNext())
                 {
-                    // When several top-level blocks exist, each pass overwrites ID and Name and
-                    // replaces CheckBlocks, while Checks keep accumulating in the same block.
+                    // When several top-level blocks exist, each pass overwrites ID and Name, while
+                    // CheckBlocks and Checks keep accumulating in the same block.
                     cb.ID = chFile.InformationExchange + "." + chFile.CodeCheckBlock + "." + ioIt.Current.GetAttribute("ID", string.Empty);
                     cb.Name = ioIt.Current.GetAttribute("Название", string.Empty);
-                    cb.CheckBlocks = LoadCheckBlocks(ioIt.Current, chFile.InformationExchange + "." + chFile.CodeCheckBlock + "." + ioIt.Current.GetAttribute("ID", string.Empty), incExChecks, incl, nm, notUniqueVars, scr, checkIsLogged);
+                    cb.CheckBlocks.AddRange(LoadCheckBlocks(ioIt.Current, chFile.InformationExchange + "." + chFile.CodeCheckBlock + "." + ioIt.Current.GetAttribute("ID", string.Empty), incExChecks, incl, nm, notUniqueVars, scr, checkIsLogged));
                     XPathNodeIterator chIt = ioIt.Current.Select("child::c:Проверка", nm);
                     while (chIt.MoveNext())
                     {
                         XPathNodeIterator versIt = chIt.Current.Select("c:Реализация/c:Версия", nm);
-                        bool isSuitable = true;
+                        bool isSuitable = false;
                         // Picks the first version whose every namespace is the default or a
-                        // declared one; with no versions, isSuitable stays true and versIt.Current
+                        // declared one; with no versions, isSuitable stays false and versIt.Current
                         // is not a version.
                         while (versIt.MoveNext())
                         {
@@ -267,12 +267,12 @@ namespace XQueryFromScript
                         }
                         if (checkIsLogged && !isSuitable)
                         {
-                            if (incExChecks.ContainsKey(cb.ID + "." + chIt.Current.GetAttribute("ID", string.Empty)))
+                            if (incl && incExChecks.ContainsKey(cb.ID + "." + chIt.Current.GetAttribute("ID", string.Empty)))
                             {
                                 throw new Exception("Отсутствует реализация правила " + cb.ID + "." + chIt.Current.GetAttribute("ID", string.Empty));
                             }
                         }
-                        else if (versIt.Current.SelectSingleNode("parent::*/child::c:Запрос", nm).Value != "")
+                        else if (versIt.Count > 0 && versIt.Current.SelectSingleNode("parent::*/child::c:Запрос", nm).Value != "")
                         {
                             // With empty include/exclude lists every check with a non-empty query
                             // is kept.
@@ -415,7 +415,7 @@ namespace XQueryFromScript
                 while (chIt.MoveNext())
                 {
                     XPathNodeIterator versIt = chIt.Current.Select("c:Реализация/c:Версия", xnm);
-                    bool isSuitable = true;
+                    bool isSuitable = false;
                     while (versIt.MoveNext())
                     {
                         isSuitable = true;
@@ -433,14 +433,14 @@ namespace XQueryFromScript
                     }
                     if (isLogged && !isSuitable)
                     {
-                        // This lookup uses the short block ID, so for nested blocks it matches
-                        // only entries written in that short form.
-                        if (incExChecks.ContainsKey(cb.ID + "." + chIt.Current.GetAttribute("ID", string.Empty)))
+                        // Nested block IDs are short, so the lookup builds the full dotted ID from
+                        // parentId, as the include and exclude lookups below do.
+                        if (inc && incExChecks.ContainsKey(parentId + "." + cb.ID + "." + chIt.Current.GetAttribute("ID", string.Empty)))
                         {
-                            throw new Exception("Отсутствует реализация правила " + cb.ID + "." + chIt.Current.GetAttribute("ID", string.Empty));
+                            throw new Exception("Отсутствует реализация правила " + parentId + "." + cb.ID + "." + chIt.Current.GetAttribute("ID", string.Empty));
                         }
                     }
-                    else if (versIt.Current.SelectSingleNode("parent::*/child::c:Запрос", xnm).Value != "")
+                    else if (versIt.Count > 0 && versIt.Current.SelectSingleNode("parent::*/child::c:Запрос", xnm).Value != "")
                     {
                         if (incExChecks.Count > 0)
                         {
@@ -484,7 +484,7 @@ namespace XQueryFromScript
             // with "if" or "local:getResult"; other queries must supply their own.
             if (check.Variables.Count > 0)
             {
-                if (check.QueryText.TrimStart('\t', '\r', '\n').StartsWith("if") || check.QueryText.Trim().StartsWith("local:getResult"))
+                if (check.QueryText.TrimStart().StartsWith("if") || check.QueryText.Trim().StartsWith("local:getResult"))
                 {
                     text += "return ";
                 }
