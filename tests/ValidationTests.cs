@@ -134,6 +134,28 @@ namespace tests
         }
 
         [Fact]
+        public void ChecksWithoutFittingVersion_ExcludedAreLeftOut_IncludedStopTheRun()
+        {
+            using (Install i = new Install())
+            {
+                // The nested check 1.1.1 and the top-level check 1.3 lose their fitting versions.
+                string checks = Path.Combine("Проверки", "СВЕД.xml"), scenario = Path.Combine("Сценарии", "СВЕД.xml");
+                i.Edit(checks, "2018-01-01</ПИ></Версия>\n                    <Запрос>for $x in $doc/СВЕД/Организация", "2019-01-01</ПИ></Версия>\n                    <Запрос>for $x in $doc/СВЕД/Организация");
+                i.Edit(checks, "2018-01-01</ПИ></Версия>\n                <Запрос>for $x in $doc/СВЕД/Сотрудник/Стаж", "2019-01-01</ПИ></Версия>\n                <Запрос>for $x in $doc/СВЕД/Сотрудник/Стаж");
+                i.Edit(scenario, "            </ИспользуемыеПеременные>", "            </ИспользуемыеПеременные>\n            <ИсключаемыеПроверки><Проверка>АФ.СВЕД.1.1.1</Проверка><Проверка>АФ.СВЕД.1.3</Проверка></ИсключаемыеПроверки>");
+                Output o = i.Run("-f", i.Doc("Сведения"), "-nobasex", "-s");
+                Assert.DoesNotContain("Отсутствует реализация", o.Err);
+                XDocument upp = i.Protocol();
+                Assert.Equal("00", Value(Install.Check(upp, "АФ.СВЕД.1.2"), "КодРезультата"));
+                Assert.DoesNotContain(upp.Descendants(Install.Upp + "Проверка"), e => (string)e.Attribute("ID") == "АФ.СВЕД.1.1.1" || (string)e.Attribute("ID") == "АФ.СВЕД.1.3");
+
+                File.Delete(Assert.Single(i.ProtocolFiles()));
+                i.Edit(scenario, "ИсключаемыеПроверки>", "ВключаемыеПроверки>");
+                Assert.Contains("Отсутствует реализация правила АФ.СВЕД.1.1.1", i.Run("-f", i.Doc("Сведения"), "-nobasex", "-s").Err);
+            }
+        }
+
+        [Fact]
         public void QueryRejectedByBaseX_IsReportedAndNextCheckRuns()
         {
             using (Install i = new Install())

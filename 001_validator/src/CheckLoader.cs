@@ -127,10 +127,9 @@ namespace validator
                     {
 
                         XPathNodeIterator itv = it2.Current.Select(EnumExpressions.CheckVersion, _xnm);
-                        // Stays true when a check has no versions, so such a check falls to the
-                        // else branch and reads itv.Current, which is then not positioned on any
-                        // version.
-                        bool isActual = true;
+                        // Stays false when a check has no versions, so such a check counts as
+                        // having no fitting version.
+                        bool isActual = false;
                         while (itv.MoveNext())
                         {
                             isActual = true;
@@ -161,10 +160,9 @@ namespace validator
                         if (!isActual)
                         {
                             // A check with no fitting version is skipped silently unless the
-                            // caller named it in the list, in either include or exclude mode, and
-                            // then loading stops with an error naming the rule and the file being
-                            // validated.
-                            if (_incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
+                            // caller named it in the include list, and then loading stops with an
+                            // error naming the rule and the file being validated.
+                            if (_isInclude && _incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
                             {
                                 throw new Exception("Отсутствует реализация правила " + cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty) + " (проверяемый файл: " + ctx.ValidatingFile + ")");
                             }
@@ -240,7 +238,7 @@ namespace validator
                     while (it2.MoveNext())
                     {
                         XPathNodeIterator itv = it2.Current.Select(EnumExpressions.CheckVersion, xnm);
-                        bool isActual = true;
+                        bool isActual = false;
                         while (itv.MoveNext())
                         {
                             isActual = true;
@@ -260,11 +258,11 @@ namespace validator
                                 break;
                             }
                         }
-                        // A listed check that has no fitting version stops loading of the whole
-                        // file.
+                        // An included check that has no fitting version stops loading of the
+                        // whole file.
                         if (!isActual)
                         {
-                            if (_incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
+                            if (_isInclude && _incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
                             {
                                 throw new Exception("Отсутствует реализация правила " + cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty) + " (проверяемый файл: " + ctx.ValidatingFile + ")");
                             }

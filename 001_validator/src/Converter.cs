@@ -38,8 +38,7 @@ namespace validator
 
                 XPathNodeIterator convertIterator = descr.CreateNavigator().Select("af:Преобразования/af:Преобразование[@Код = '" + convertCode + "']", xmlnsManager);
                 // Only the first transform with this code is used.
-                convertIterator.MoveNext();
-                if (convertIterator.Current == null)
+                if (!convertIterator.MoveNext())
                     throw new Exception("Не найдено преобразование с кодом " + convertCode);
 
                 XPathNodeIterator varIterator = convertIterator.Current.Select("af:Переменные/af:Переменная", xmlnsManager);

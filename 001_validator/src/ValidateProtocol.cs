@@ -103,80 +103,91 @@ namespace validator
 
             // The report is encoded in Windows-1251, so the Cyrillic element names and text are
             // written in that code page.
-            XmlTextWriter wr = new XmlTextWriter(fileNameProtocol, System.Text.Encoding.GetEncoding(1251));
-            wr.Indentation = 4;
-            wr.Formatting = System.Xml.Formatting.Indented;
-
-            wr.WriteStartDocument();
-
-            if (!string.IsNullOrEmpty(_xslupp))
+            XmlTextWriter wr = null;
+            try
             {
-                wr.WriteProcessingInstruction("xml-stylesheet", @"type=""text/xsl"" href=""" + _xslupp + @"""");
-            }
-            wr.WriteStartElement("ЭДПФР"); // не заменять на ЭДПФР:ЭДПФР
-            if (_uppNs != null)
-            {
-                foreach (string i in _uppNs.Keys)
+                wr = new XmlTextWriter(fileNameProtocol, System.Text.Encoding.GetEncoding(1251));
+                wr.Indentation = 4;
+                wr.Formatting = System.Xml.Formatting.Indented;
+
+                wr.WriteStartDocument();
+
+                if (!string.IsNullOrEmpty(_xslupp))
                 {
-                    // Each key becomes an xmlns:key declaration on the root; the УПП: and АФ:
-                    // prefixes used below rely on these being supplied.
-                    wr.WriteAttributeString("xmlns", i, null, _uppNs[i]);
+                    wr.WriteProcessingInstruction("xml-stylesheet", @"type=""text/xsl"" href=""" + _xslupp + @"""");
                 }
-            }
+                wr.WriteStartElement("ЭДПФР"); // не заменять на ЭДПФР:ЭДПФР
+                if (_uppNs != null)
+                {
+                    foreach (string i in _uppNs.Keys)
+                    {
+                        // Each key becomes an xmlns:key declaration on the root; the УПП: and АФ:
+                        // prefixes used below rely on these being supplied.
+                        wr.WriteAttributeString("xmlns", i, null, _uppNs[i]);
+                    }
+                }
 
-            wr.WriteStartElement("УПП");
-            wr.WriteStartElement("УПП:ПроверяемыйДокумент");
-            wr.WriteAttributeString("КодФормы", _codeForm);
-            foreach (var file in _files)
-            {
-                wr.WriteStartElement("УПП:Файл");
-                wr.WriteAttributeString("ИмяФайла", file);
-                wr.WriteEndElement();
-            }
-            wr.WriteEndElement();
-
-            foreach (string m in this.Modules.Keys)
-            {
-                ValidateModule module = this.Modules[m];
-                wr.WriteStartElement("УПП:ПроверочныйМодуль");
-                wr.WriteAttributeString("Наименование", module.Name);
-                // Times are formatted without a time zone, in the module's own DateTime kind.
-                wr.WriteAttributeString("ДатаВремяНачала", module.DateBegin.ToString(@"yyyy-MM-ddTHH:mm:ss"));
-                wr.WriteAttributeString("ДатаВремяОкончания", module.DateEnd.ToString(@"yyyy-MM-ddTHH:mm:ss"));
-                wr.WriteStartElement("УПП:ПроверкаФайлов");
-                foreach (ValidateFile file in module.Files)
+                wr.WriteStartElement("УПП");
+                wr.WriteStartElement("УПП:ПроверяемыйДокумент");
+                wr.WriteAttributeString("КодФормы", _codeForm);
+                foreach (var file in _files)
                 {
                     wr.WriteStartElement("УПП:Файл");
-                    wr.WriteAttributeString("ИмяФайла", file.Name);
-                    wr.WriteStartElement("УПП:Результат");
-                    foreach (ValidateResults results in file.Results)
-                    {
-                        WriteResults(wr, results);
-                    }
-                    wr.WriteEndElement(); // Результат
-                    wr.WriteEndElement(); // Файл
+                    wr.WriteAttributeString("ИмяФайла", file);
+                    wr.WriteEndElement();
                 }
-                wr.WriteEndElement(); // ПроверкаФайлов
-                wr.WriteEndElement(); // ПроверочныйМодуль
-            }
-            wr.WriteEndElement(); //УПП
+                wr.WriteEndElement();
 
-            wr.WriteStartElement("СлужебнаяИнформация");
-            wr.WriteElementString("АФ:GUID", guid);
-            wr.WriteElementString("АФ:ДатаВремя", DateTime.Now.ToString(@"yyyy-MM-ddTHH:mm:ss"));
-            // SystemInfo elements follow the fixed GUID and date entries.
-            if (_sysInfo != null && _sysInfo.Count > 0)
-            {
-                foreach (Element el in _sysInfo)
+                foreach (string m in this.Modules.Keys)
                 {
-                    WriteChildElements(wr, el);
+                    ValidateModule module = this.Modules[m];
+                    wr.WriteStartElement("УПП:ПроверочныйМодуль");
+                    wr.WriteAttributeString("Наименование", module.Name);
+                    // Times are formatted without a time zone, in the module's own DateTime kind.
+                    wr.WriteAttributeString("ДатаВремяНачала", module.DateBegin.ToString(@"yyyy-MM-ddTHH:mm:ss"));
+                    wr.WriteAttributeString("ДатаВремяОкончания", module.DateEnd.ToString(@"yyyy-MM-ddTHH:mm:ss"));
+                    wr.WriteStartElement("УПП:ПроверкаФайлов");
+                    foreach (ValidateFile file in module.Files)
+                    {
+                        wr.WriteStartElement("УПП:Файл");
+                        wr.WriteAttributeString("ИмяФайла", file.Name);
+                        wr.WriteStartElement("УПП:Результат");
+                        foreach (ValidateResults results in file.Results)
+                        {
+                            WriteResults(wr, results);
+                        }
+                        wr.WriteEndElement(); // Результат
+                        wr.WriteEndElement(); // Файл
+                    }
+                    wr.WriteEndElement(); // ПроверкаФайлов
+                    wr.WriteEndElement(); // ПроверочныйМодуль
+                }
+                wr.WriteEndElement(); //УПП
+
+                wr.WriteStartElement("СлужебнаяИнформация");
+                wr.WriteElementString("АФ:GUID", guid);
+                wr.WriteElementString("АФ:ДатаВремя", DateTime.Now.ToString(@"yyyy-MM-ddTHH:mm:ss"));
+                // SystemInfo elements follow the fixed GUID and date entries.
+                if (_sysInfo != null && _sysInfo.Count > 0)
+                {
+                    foreach (Element el in _sysInfo)
+                    {
+                        WriteChildElements(wr, el);
+                    }
+                }
+                wr.WriteEndElement();
+
+                wr.WriteEndElement();
+                wr.Flush();
+            }
+            finally
+            {
+                // The file is released even when writing fails part way.
+                if (wr != null)
+                {
+                    wr.Close();
                 }
             }
-            wr.WriteEndElement();
-
-            wr.WriteEndElement();
-            wr.Flush();
-            wr.Close();
         }
 
         /// <summary>

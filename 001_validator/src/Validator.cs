@@ -227,6 +227,7 @@ namespace validator
 
         private void _xmlValidate(FileInfo fName)
         {
+            XmlReader xrValidating = null;
             try
             {
                 Dictionary<string, string> ns = new Dictionary<string, string>();
@@ -240,7 +241,7 @@ namespace validator
                     xsdSchema.Close();
                 }
                 xrSettings.ValidationType = ValidationType.Schema;
-                XmlReader xrValidating = XmlReader.Create(fName.FullName, xrSettings);
+                xrValidating = XmlReader.Create(fName.FullName, xrSettings);
                 xrValidating.MoveToContent();
                 // The root element's namespace must be the target namespace of one of the loaded
                 // schemas. Two schemas with the same target namespace throw at Add on line 240.
@@ -250,7 +251,6 @@ namespace validator
                 }
                 xrValidating.MoveToContent();
                 while (xrValidating.Read());
-                xrValidating.Close();
             }
             catch (XmlException ex)
             {
@@ -265,6 +265,14 @@ namespace validator
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                // The checked file is released on the error paths too.
+                if (xrValidating != null)
+                {
+                    xrValidating.Close();
+                }
             }
         }
 
@@ -634,10 +642,13 @@ namespace validator
                 AsyncCallback cb = EndValidation;
                 // Each rule file runs through the shared context, and line 591 overwrites its
                 // single Checks field before every run. StartValidate runs on a thread-pool
-                // thread, but the caller waits here until it completes. This keeps the checks
-                // strictly one at a time, in the order of _checks, so two runs never see the same
-                // Checks field change under them.
-                startValidationDelegate.BeginInvoke(cb, _ctx).AsyncWaitHandle.WaitOne();
+                // thread, but the caller waits here until it completes and then runs the callback
+                // itself, so the flags that EndValidation sets are in place before the next rule
+                // file. This keeps the checks strictly one at a time, in the order of _checks, so
+                // two runs never see the same Checks field change under them.
+                IAsyncResult ar = startValidationDelegate.BeginInvoke(null, _ctx);
+                ar.AsyncWaitHandle.WaitOne();
+                cb(ar);
             }
             catch (Exception ex)
             {
@@ -728,28 +739,35 @@ namespace validator
             bool rez = false;
             ns = "";
             XmlReader xr = XmlReader.Create(_fname);
-            xr.MoveToContent();
-            if (xr.HasAttributes)
+            try
             {
-                while (xr.MoveToNextAttribute())
+                xr.MoveToContent();
+                if (xr.HasAttributes)
                 {
-                    if (xr.Prefix == "xmlns")
+                    while (xr.MoveToNextAttribute())
                     {
-                        rootAllNamespaces.Add(xr.LocalName, xr.Value);
-                        continue;
-                    }
-                    if (string.IsNullOrEmpty(xr.Prefix) && xr.Name == "xmlns")
-                    {
-                        rez = true;
-                        ns = xr.Value;
+                        if (xr.Prefix == "xmlns")
+                        {
+                            rootAllNamespaces.Add(xr.LocalName, xr.Value);
+                            continue;
+                        }
+                        if (string.IsNullOrEmpty(xr.Prefix) && xr.Name == "xmlns")
+                        {
+                            rez = true;
+                            ns = xr.Value;
+                        }
                     }
                 }
+                else
+                {
+                    rez = false;
+                }
             }
-            else
+            finally
             {
-                rez = false;
+                // Also closed when the file breaks before its root element.
+                xr.Close();
             }
-            xr.Close();
 
             return rez;
         }
@@ -976,14 +994,22 @@ namespace validator
                     long idQueryDefineDoc = 0;
                     idQueryDefineDoc = Benchmark.Start(nodes1.Current.Value, "DefineDocValFile");
                     Query q = _BaseXSession.Query(sDefNamespace + roothDB + nodes1.Current.Value);
-                    if (q.More())
+                    try
                     {
-                        // The definition query must return a value that Convert.ToBoolean can
-                        // read, for example "true" or "false". The first definition that yields
-                        // true wins. Later definitions are not evaluated, because of the break.
-                        isFounded = Convert.ToBoolean(q.Next());
+                        if (q.More())
+                        {
+                            // The definition query must return a value that Convert.ToBoolean
+                            // can read, for example "true" or "false". The first definition that
+                            // yields true wins. Later definitions are not evaluated, because of
+                            // the break.
+                            isFounded = Convert.ToBoolean(q.Next());
+                        }
                     }
-                    q.Close();
+                    finally
+                    {
+                        // The query is closed on the session even when it fails.
+                        q.Close();
+                    }
                     Benchmark.Stop(idQueryDefineDoc, "DefineDocValFile");
                     if (isFounded)
                     {
