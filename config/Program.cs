@@ -101,7 +101,6 @@ namespace config {
 
                     WindowsIdentity Identity = WindowsIdentity.GetCurrent();
                     DirectorySecurity Security = Directory.GetAccessControl(PathToExe);
-                    SecurityIdentifier NewSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
                     // Three rules are added: inherited by subfolders, inherited by files, and one
                     // for the folder itself.

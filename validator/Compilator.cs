@@ -27,12 +27,12 @@ namespace validator
         {
             // A new Processor is created for every file, so no declarations carry over between
             // files.
-            XQueryCompiler proc = new Processor().NewXQueryCompiler();
+            XQueryCompiler compiler = new Processor().NewXQueryCompiler();
             try
             {
                 // The executable is discarded. Compiling only serves to collect static and dynamic
                 // errors.
-                XQueryExecutable xqe = proc.Compile(code);
+                compiler.Compile(code);
             }
             catch (DynamicError de)
             {

@@ -84,8 +84,8 @@ namespace validator
                 varIterator.MoveNext();
                 xqueryCode.Append(varIterator.Current.Value);
 
-                XQueryCompiler proc = new Processor().NewXQueryCompiler();
-                XQueryExecutable xqe = proc.Compile(xqueryCode.ToString());
+                XQueryCompiler compiler = new Processor().NewXQueryCompiler();
+                XQueryExecutable xqe = compiler.Compile(xqueryCode.ToString());
                 XQueryEvaluator evaluator = xqe.Load();
 
                 foreach (string key in varValues.Keys)
@@ -108,7 +108,7 @@ namespace validator
                 }
                 // The query result must be a document node. It is simplified and returned as a
                 // string.
-                result = ((XdmValue)((XdmNode)evaluator.Evaluate()).Simplify).ToString();
+                result = ((XdmNode)evaluator.Evaluate()).Simplify.ToString();
             }
             catch (Exception e)
             {

@@ -19,7 +19,6 @@ namespace validator
             NLogger.Log.Trace(string.Format("Запуск Модуля проверки. Версия {0}", Assembly.GetExecutingAssembly().GetName().Version));
             NLogger.Log.Trace(string.Format("Параметры запуска: {0}", string.Join(" ", args)));
             bool quiet = false, flagE = false, flagBm = false, flagBenchmark = false;
-            var TEST = new FileInfo(Application.ExecutablePath).DirectoryName;
             try
             {
                 try
@@ -50,7 +49,7 @@ namespace validator
 
                     // Either "-bm" or "-benchmark" turns timing on. Only "-bm" is passed on later
                     // to GetResult.
-                    Benchmark.IsRun = flagBm ? true : flagBenchmark;
+                    Benchmark.IsRun = flagBm || flagBenchmark;
 
                     // With no arguments the tool behaves as if "help" had been given, so the check
                     // below only matters if this substitution fails.
