@@ -244,7 +244,7 @@ namespace validator
                 xrValidating = XmlReader.Create(fName.FullName, xrSettings);
                 xrValidating.MoveToContent();
                 // The root element's namespace must be the target namespace of one of the loaded
-                // schemas. Two schemas with the same target namespace throw at Add on line 240.
+                // schemas. Two schemas with the same target namespace throw at ns.Add above.
                 if (!ns.ContainsKey(xrValidating.NamespaceURI))
                 {
                     throw new Exception("Пространство имен по умолчанию в проверяемом файле отличается от пространства имен по-умолчанию, указанного в схеме");
@@ -640,12 +640,12 @@ namespace validator
                 _ctx.Checks = checks;
                 StartValidationDelegate startValidationDelegate = new StartValidationDelegate(_ctx.StartValidate);
                 AsyncCallback cb = EndValidation;
-                // Each rule file runs through the shared context, and line 591 overwrites its
-                // single Checks field before every run. StartValidate runs on a thread-pool
-                // thread, but the caller waits here until it completes and then runs the callback
-                // itself, so the flags that EndValidation sets are in place before the next rule
-                // file. This keeps the checks strictly one at a time, in the order of _checks, so
-                // two runs never see the same Checks field change under them.
+                // Each rule file runs through the shared context, and the assignment above
+                // overwrites its single Checks field before every run. StartValidate runs on a
+                // thread-pool thread, but the caller waits here until it completes and then runs
+                // the callback itself, so the flags that EndValidation sets are in place before the
+                // next rule file. This keeps the checks strictly one at a time, in the order of
+                // _checks, so two runs never see the same Checks field change under them.
                 IAsyncResult ar = startValidationDelegate.BeginInvoke(null, _ctx);
                 ar.AsyncWaitHandle.WaitOne();
                 cb(ar);
@@ -838,7 +838,7 @@ namespace validator
                 _prefixTable.Clear();
                 _nsUPP.Clear();
                 // A new list is created instead of clearing the old one, because the previous list
-                // may already be held by the protocol through line 566.
+                // may already be held by the protocol through its SystemInfo, set in Validate.
                 _sysInfo = new List<Element>();
                 _valFile = null;
                 // In single-protocol mode, the module from the first file is kept, so every
@@ -890,9 +890,8 @@ namespace validator
                     _valFile = new ValFile(this);
                     try
                     {
-                        long idLoadingValFile = 0;
                         NLogger.Log.Info(string.Format("Загрузка ПФ {0} в XMLDOM", fileInfo.FullName));
-                        idLoadingValFile = Benchmark.Start(fileInfo.Name, "LoadingValFile");
+                        long idLoadingValFile = Benchmark.Start(fileInfo.Name, "LoadingValFile");
                         _valFile.Load(_fname, true);
                         Benchmark.Stop(idLoadingValFile, "LoadingValFile");
                     }
@@ -921,12 +920,12 @@ namespace validator
                     root_ns = _valFile.DefaultNS;
                     _defaultNamespace.Add(root_ns, "ns1");
                     IDictionary<string, string> ns = _valFile.Xnm.GetNamespacesInScope(XmlNamespaceScope.ExcludeXml);
-                    foreach (string s in ns.Keys)
+                    foreach (string prefix in ns.Keys)
                     {
-                        string ns1 = ns[s];
-                        if (ns1 != root_ns & !string.IsNullOrEmpty(ns1) && !string.IsNullOrEmpty(s) && s != "xml")
+                        string uri = ns[prefix];
+                        if (uri != root_ns && !string.IsNullOrEmpty(uri) && !string.IsNullOrEmpty(prefix) && prefix != "xml")
                         {
-                            _scriptNamespaces.Add(s, ns1);
+                            _scriptNamespaces.Add(prefix, uri);
                         }
                     }
                 }
@@ -942,8 +941,7 @@ namespace validator
                 }
                 // Загрузка проверяемого файла в BaseX
                 NLogger.Log.Info(string.Format("Загрузка ПФ {0} в BaseX", fileInfo.FullName));
-                long idLoadingBaseXValFile = 0;
-                idLoadingBaseXValFile = Benchmark.Start("", "LoadingBaseXValFile");
+                long idLoadingBaseXValFile = Benchmark.Start("", "LoadingBaseXValFile");
                 try
                 {
                     CreateDB(fileInfo);
@@ -980,20 +978,19 @@ namespace validator
                 // _valXsdSchemas further down.
                 _xsdSchemas.Clear();
                 // По документу, который в КАФ
-                XPathNavigator navi1 = _KAFFile.XDoc.CreateNavigator();
-                XPathNodeIterator nodes1 = navi1.Select(EnumExpressions.DefineDoc, _KAFFile.Xnm);
+                XPathNavigator kafNav = _KAFFile.XDoc.CreateNavigator();
+                XPathNodeIterator defineDocs = kafNav.Select(EnumExpressions.DefineDoc, _KAFFile.Xnm);
                 NLogger.Log.Info(string.Format("Поиск типа документа по ОпределениеДокумента из КАФ"));
                 bool isFounded = false;
                 // Both prologue strings are XQuery string literals in single quotes. Inside them,
                 // & starts a character reference and a quote is written twice. For example, a'b&c
                 // becomes 'a''b&amp;c'.
                 string sDefNamespace = "declare default element namespace '" + EscapeXQueryString(root_ns) + "';\n";
-                string roothDB = "declare variable $root := db:open('" + EscapeXQueryString(dbName) + "');\n";
-                while (nodes1.MoveNext())
+                string rootDB = "declare variable $root := db:open('" + EscapeXQueryString(dbName) + "');\n";
+                while (defineDocs.MoveNext())
                 {
-                    long idQueryDefineDoc = 0;
-                    idQueryDefineDoc = Benchmark.Start(nodes1.Current.Value, "DefineDocValFile");
-                    Query q = _BaseXSession.Query(sDefNamespace + roothDB + nodes1.Current.Value);
+                    long idQueryDefineDoc = Benchmark.Start(defineDocs.Current.Value, "DefineDocValFile");
+                    Query q = _BaseXSession.Query(sDefNamespace + rootDB + defineDocs.Current.Value);
                     try
                     {
                         if (q.More())
@@ -1013,20 +1010,18 @@ namespace validator
                     Benchmark.Stop(idQueryDefineDoc, "DefineDocValFile");
                     if (isFounded)
                     {
-                        _codeForm = nodes1.Current.SelectSingleNode(EnumExpressions.CodeDoc, _KAFFile.Xnm).Value;
+                        _codeForm = defineDocs.Current.SelectSingleNode(EnumExpressions.CodeDoc, _KAFFile.Xnm).Value;
                         _validateProtocol.CodeForm = _codeForm;
-                        isFounded = true;
                         NLogger.Log.Trace(string.Format("Нашли тип документа по ОпределениеДокумента из КАФ = ({0})", _codeForm));
 
                         // Moves from the document-definition node up to its parent. The script,
                         // SUPP and XSD selects below are written relative to that parent. The
                         // iterator's position no longer matters afterwards, because the loop ends
-                        // with break at 1133.
-                        nodes1.Current.MoveToParent();
-                        long idPrepareChecks = 0;
-                        idPrepareChecks = Benchmark.Start("", "PrepareChecks");
+                        // with the break after the XSD list below.
+                        defineDocs.Current.MoveToParent();
+                        long idPrepareChecks = Benchmark.Start("", "PrepareChecks");
 
-                        XPathNodeIterator it1 = nodes1.Current.Select(EnumExpressions.ScriptFile, _KAFFile.Xnm);
+                        XPathNodeIterator it1 = defineDocs.Current.Select(EnumExpressions.ScriptFile, _KAFFile.Xnm);
                         while (it1.MoveNext())
                         {
                             if (!File.Exists(_cfg.AssemblyPath + it1.Current.Value))
@@ -1092,8 +1087,7 @@ namespace validator
                                             }
                                             else
                                             {
-                                                List<string> xsdErrors = null;
-                                                xsdErrors = XmlFile.ValidateFile(_cfg.AssemblyPath + fname, libSchema);
+                                                List<string> xsdErrors = XmlFile.ValidateFile(_cfg.AssemblyPath + fname, libSchema);
                                                 xsdErrors.AddRange(XmlFile.CheckXsdTargetNSEqualToRootNS(_cfg.AssemblyPath + fname, libSchema));
                                                 if (xsdErrors.Count > 0)
                                                 {
@@ -1187,7 +1181,7 @@ namespace validator
 
                                 // Exactly one default namespace must be declared. Zero or more
                                 // than one aborts preparation. A second default with the same URI
-                                // already throws at Add on line 1014.
+                                // already throws at _defaultNamespace.Add above.
                                 if (_defaultNamespace.Count == 0)
                                 {
                                     throw new Exception("В сценарии проверок отсутствует объявление пространства имен по умолчанию");
@@ -1211,8 +1205,7 @@ namespace validator
                                     }
                                     else
                                     {
-                                        List<string> xsdErrors = null;
-                                        xsdErrors = XmlFile.ValidateFile(_cfg.AssemblyPath + fname, ppvSchema);
+                                        List<string> xsdErrors = XmlFile.ValidateFile(_cfg.AssemblyPath + fname, ppvSchema);
                                         xsdErrors.AddRange(XmlFile.CheckXsdTargetNSEqualToRootNS(_cfg.AssemblyPath + fname, ppvSchema));
                                         if (xsdErrors.Count > 0)
                                         {
@@ -1282,10 +1275,10 @@ namespace validator
                             }
                         }
                         // Определим файл УПП
-                        it1 = nodes1.Current.Select(EnumExpressions.ScriptUPP, _KAFFile.Xnm);
+                        it1 = defineDocs.Current.Select(EnumExpressions.ScriptUPP, _KAFFile.Xnm);
                         if (!it1.MoveNext())
                         {
-                            it1 = nodes1.Current.Select(EnumExpressions.DefaultScriptUPP, _KAFFile.Xnm);
+                            it1 = defineDocs.Current.Select(EnumExpressions.DefaultScriptUPP, _KAFFile.Xnm);
                         }
                         // If the ScriptUPP select found a node, the first MoveNext already put
                         // Current on the СУПП element. Otherwise it1 is the fresh DefaultScriptUPP
@@ -1303,7 +1296,7 @@ namespace validator
                         // used by Validate.
                         _valXsdSchemas.Clear();
                         // XSD
-                        it1 = nodes1.Current.Select(EnumExpressions.XSDDoc, _KAFFile.Xnm);
+                        it1 = defineDocs.Current.Select(EnumExpressions.XSDDoc, _KAFFile.Xnm);
                         while (it1.MoveNext())
                         {
                             if (!File.Exists(_cfg.AssemblyPath + it1.Current.Value))
@@ -1332,7 +1325,7 @@ namespace validator
                     results.AddResult(new ValidateResult("АФ.СХ.1.1", string.Format("Не найдена xsd-схема для файла, либо в проверяемом файле неверно указано пространство имен по умолчанию xmlns: {0}", fileInfo.FullName), "50", null, null, null, null));
                     _ctx.ValidateFile.AddResult(results);
                     // Определение файла УПП
-                    XPathNodeIterator it1 = navi1.Select(EnumExpressions.KafDefaultScriptUPP, _KAFFile.Xnm);
+                    XPathNodeIterator it1 = kafNav.Select(EnumExpressions.KafDefaultScriptUPP, _KAFFile.Xnm);
                     if (it1.MoveNext())
                     {
                         LoadSUPP(it1, notExistsFiles);
@@ -1528,8 +1521,8 @@ namespace validator
             XPathNavigator xpn = xDoc.CreateNavigator();
             while (xpn.MoveToFollowing(XPathNodeType.Element))
             {
-                IDictionary<string, string> me = xpn.GetNamespacesInScope(XmlNamespaceScope.Local);
-                foreach (KeyValuePair<string, string> pair in me)
+                IDictionary<string, string> localNamespaces = xpn.GetNamespacesInScope(XmlNamespaceScope.Local);
+                foreach (KeyValuePair<string, string> pair in localNamespaces)
                 {
                     string prefix = pair.Key;
                     if (string.IsNullOrEmpty(prefix))
