@@ -56,22 +56,22 @@ namespace validator
                 xmlDoc.Load(fName);
                 XPathNavigator xn = xmlDoc.CreateNavigator();
 
-                XmlNamespaceManager _xnm = new XmlNamespaceManager(xmlDoc.NameTable);
+                XmlNamespaceManager xnm = new XmlNamespaceManager(xmlDoc.NameTable);
                 // The prefix is bound to the root element's namespace, so the expressions match
                 // whatever namespace the rules file declares.
-                _xnm.AddNamespace(Consts.PPVAFPrefix, xmlDoc.DocumentElement.NamespaceURI);
+                xnm.AddNamespace(Consts.PPVAFPrefix, xmlDoc.DocumentElement.NamespaceURI);
 
                 // Получение списка функций
-                XPathNodeIterator it = xn.Select(EnumExpressions.Functions, _xnm);
+                XPathNodeIterator it = xn.Select(EnumExpressions.Functions, xnm);
                 while (it.MoveNext())
                 {
                     string name = it.Current.GetAttribute(Attributes.Name, string.Empty);
                     // Functions without a namespace element, or with an empty one, go under
                     // "local".
-                    string namespace_ = it.Current.SelectSingleNode("child::cs:ПространствоИмен", _xnm) == null || it.Current.SelectSingleNode("child::cs:ПространствоИмен", _xnm).Value == "" ? "local" : it.Current.SelectSingleNode("child::cs:ПространствоИмен", _xnm).Value;
+                    string namespace_ = it.Current.SelectSingleNode("child::cs:ПространствоИмен", xnm) == null || it.Current.SelectSingleNode("child::cs:ПространствоИмен", xnm).Value == "" ? "local" : it.Current.SelectSingleNode("child::cs:ПространствоИмен", xnm).Value;
 
                     string strParams = "(";
-                    XPathNodeIterator ipm = it.Current.Select(EnumExpressions.Parameters, _xnm);
+                    XPathNodeIterator ipm = it.Current.Select(EnumExpressions.Parameters, xnm);
 
                     while (ipm.MoveNext())
                     {
@@ -86,30 +86,30 @@ namespace validator
 
                     strParams += ")";
 
-                    string returnType = it.Current.SelectSingleNode(EnumExpressions.ReturnType, _xnm) == null || it.Current.SelectSingleNode(EnumExpressions.ReturnType, _xnm).Value == "" ? "" : " as " + it.Current.SelectSingleNode(EnumExpressions.ReturnType, _xnm).Value;
+                    string returnType = it.Current.SelectSingleNode(EnumExpressions.ReturnType, xnm) == null || it.Current.SelectSingleNode(EnumExpressions.ReturnType, xnm).Value == "" ? "" : " as " + it.Current.SelectSingleNode(EnumExpressions.ReturnType, xnm).Value;
 
                     // A function element without a body throws here, as SelectSingleNode returns
                     // null.
-                    string myStr = it.Current.SelectSingleNode(EnumExpressions.BodyFuction, _xnm).Value;
+                    string body = it.Current.SelectSingleNode(EnumExpressions.BodyFuction, xnm).Value;
 
                     // The key is the full signature, e.g. "local:f(a as xs:string, b)" with return
                     // type appended as " as T"; Dictionary.Add throws on a duplicate signature, so
                     // two identical declarations stop the load.
-                    _checks.Functions.Add(namespace_ + ":" + name + strParams + returnType, myStr);
+                    _checks.Functions.Add(namespace_ + ":" + name + strParams + returnType, body);
 
                 }
 
                 // Получение списка запросов
                 xn.MoveToFirstChild();
-                it = xn.Select(EnumExpressions.InformationExchangeCode, _xnm);
+                it = xn.Select(EnumExpressions.InformationExchangeCode, xnm);
                 // Fallback codes are used when the file gives none, so block ids keep a three-part
                 // prefix.
                 string InformationExchangeCode = it.MoveNext() ? it.Current.Value : "ИО";
 
-                it = xn.Select(EnumExpressions.CheckBlockCode, _xnm);
+                it = xn.Select(EnumExpressions.CheckBlockCode, xnm);
                 string CheckBlockCode = it.MoveNext() ? it.Current.Value : "КБП";
 
-                it = xn.Select(EnumExpressions.CheckBlock, _xnm);
+                it = xn.Select(EnumExpressions.CheckBlock, xnm);
 
                 // Проход по всем блокам
                 while (it.MoveNext())
@@ -119,21 +119,21 @@ namespace validator
                     // added to the collection only after all its children are complete.
                     CheckBlock cb = new CheckBlock() { ID = InformationExchangeCode + "." + CheckBlockCode + "." + it.Current.GetAttribute(Attributes.CheckBlockID, string.Empty), Name = it.Current.GetAttribute(Attributes.CheckBlockName, string.Empty) };
 
-                    LoadCheckBlocks(it.Current, cb, _xnm, ctx);
+                    LoadCheckBlocks(it.Current, cb, xnm, ctx);
 
-                    XPathNodeIterator it2 = it.Current.Select(EnumExpressions.Check, _xnm);
+                    XPathNodeIterator it2 = it.Current.Select(EnumExpressions.Check, xnm);
 
                     while (it2.MoveNext())
                     {
 
-                        XPathNodeIterator itv = it2.Current.Select(EnumExpressions.CheckVersion, _xnm);
+                        XPathNodeIterator itv = it2.Current.Select(EnumExpressions.CheckVersion, xnm);
                         // Stays false when a check has no versions, so such a check counts as
                         // having no fitting version.
                         bool isActual = false;
                         while (itv.MoveNext())
                         {
                             isActual = true;
-                            XPathNodeIterator itn = itv.Current.Select(EnumExpressions.NSVersion, _xnm);
+                            XPathNodeIterator itn = itv.Current.Select(EnumExpressions.NSVersion, xnm);
 
                             while (itn.MoveNext())
                             {
@@ -172,7 +172,7 @@ namespace validator
                         {
                             // Only the chosen version's query is used; a version with an empty
                             // query adds nothing, even if the check was named for inclusion.
-                            if (itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value != "")
+                            if (itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value != "")
                             {
                                 // An empty list loads every fitting check regardless of the
                                 // include flag; otherwise the flag decides whether listed ids are
@@ -183,21 +183,21 @@ namespace validator
                                     {
                                         if (_incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
                                         {
-                                            cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, _xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, _xnm).Value });
+                                            cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, xnm).Value });
                                         };
                                     }
                                     else
                                     {
                                         if (!_incExChecks.ContainsKey(cb.ID + "." + it2.Current.GetAttribute(Attributes.CheckID, string.Empty)))
                                         {
-                                            cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, _xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, _xnm).Value });
+                                            cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, xnm).Value });
                                         };
                                     }
 
                                 }
                                 else
                                 {
-                                    cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, _xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, _xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, _xnm).Value });
+                                    cb.Checks.Add(new Check() { ID = it2.Current.GetAttribute(Attributes.CheckID, string.Empty), Description = it2.Current.SelectSingleNode(EnumExpressions.Description, xnm).Value, QueryText = itv.Current.SelectSingleNode(EnumExpressions.Query, xnm).Value, ResultType = it2.Current.SelectSingleNode(EnumExpressions.ErrorClass, xnm).Value });
                                 };
 
                             }
