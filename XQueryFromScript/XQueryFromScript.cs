@@ -32,15 +32,15 @@ namespace XQueryFromScript
         {
             CheckScript scr = new CheckScript();
             Dictionary<string, int> checkFilesCount = new Dictionary<string, int>();
-            XmlDocument varscrript = new XmlDocument();
-            varscrript.Load(scriptFile);
-            XmlNamespaceManager nm = new XmlNamespaceManager(varscrript.NameTable);
+            XmlDocument varscript = new XmlDocument();
+            varscript.Load(scriptFile);
+            XmlNamespaceManager nm = new XmlNamespaceManager(varscript.NameTable);
             nm.AddNamespace("s", "http://пф.рф/СПАФ/2018-07-09");
             nm.AddNamespace("c", "http://пф.рф/ППВАФ/2018-05-27");
             nm.AddNamespace("af4", "http://пф.рф/АФ/2017-08-21");
 
-            XPathNavigator varscrnav = varscrript.CreateNavigator();
-            XPathNodeIterator it; it = varscrnav.Select("/s:СценарийПроверок/s:КодДокумента", nm);
+            XPathNavigator varscrnav = varscript.CreateNavigator();
+            XPathNodeIterator it = varscrnav.Select("/s:СценарийПроверок/s:КодДокумента", nm);
             string codeDoc = "";
             if (it.MoveNext())
             {
@@ -56,15 +56,15 @@ namespace XQueryFromScript
                 bool loadFile = it.Current.GetAttribute("ЗагрузитьФайл", string.Empty) != "";
                 string varName = it.Current.GetAttribute("Наименование", string.Empty);
                 XPathNodeIterator itValues = it.Current.Select("s:Значения/s:Значение", nm);
-                Dictionary<int, string> VarValue = new Dictionary<int, string>();
                 Dictionary<int, string> VarValueExt = new Dictionary<int, string>();
+                Dictionary<int, string> VarValue = new Dictionary<int, string>();
                 Dictionary<int, string> VarValueRoot = new Dictionary<int, string>();
                 Dictionary<int, string> VarValueLoad = new Dictionary<int, string>();
                 while (itValues.MoveNext())
                 {
                     if (ext)
                     {
-                        VarValue.Add(Convert.ToInt32(itValues.Current.GetAttribute("ID", string.Empty)), varName + " as " + it.Current.GetAttribute("Тип", string.Empty));
+                        VarValueExt.Add(Convert.ToInt32(itValues.Current.GetAttribute("ID", string.Empty)), varName + " as " + it.Current.GetAttribute("Тип", string.Empty));
                     }
                     else if (loadFile)
                     {
@@ -78,12 +78,12 @@ namespace XQueryFromScript
                     {
                         // Ordinary variables keep only the declaration text; the other kinds keep
                         // "name as type" for an external declaration.
-                        VarValueExt.Add(Convert.ToInt32(itValues.Current.GetAttribute("ID", string.Empty)), itValues.Current.SelectSingleNode("child::af4:Декларация", nm).Value);
+                        VarValue.Add(Convert.ToInt32(itValues.Current.GetAttribute("ID", string.Empty)), itValues.Current.SelectSingleNode("child::af4:Декларация", nm).Value);
                     }
                 }
                 if (ext)
                 {
-                    scr.ExternalVariables.Add(varName, VarValue);
+                    scr.ExternalVariables.Add(varName, VarValueExt);
                 }
                 else if (loadFile)
                 {
@@ -95,7 +95,7 @@ namespace XQueryFromScript
                 }
                 else
                 {
-                    scr.Variables.Add(varName, VarValueExt);
+                    scr.Variables.Add(varName, VarValue);
                 }
             }
             it = varscrnav.Select("/s:СценарийПроверок/s:КорневойТэг", nm);
